@@ -325,8 +325,10 @@ namespace PowerMeasurement.Utilities
 			try {
 
 				// If successfull then requesting process owns the resource and can be fanted ownership.
-				stream = new FileStream(filename, FileMode.Truncate, FileAccess.Write, FileShare.Read);
+				stream = new FileStream(filename, FileMode.Open, FileAccess.Write, FileShare.Read);
 				streamOpened = true;
+				// Truncated only after the open succeeded, so a refused request leaves the holder's name.
+				stream.SetLength(0);
 				
 			} catch {}
 

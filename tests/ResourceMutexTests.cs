@@ -66,6 +66,32 @@ namespace PowerMeasurement.Utilities.Tests
 		}
 
 		[Fact]
+		public void RefusalNamesTheHolderAndKeepsItsName()
+		{
+			ResourceAccessToken editor = ResourceMutex.RequestAccess("Editor", mRoot);
+
+			ResourceAccessToken viewer = ResourceMutex.RequestAccess("Viewer", mRoot);
+
+			Assert.False(viewer.Granted);
+			Assert.True(viewer.Owner.Equals(editor.Owner));
+			Assert.StartsWith("Cannot access configuration data.\r\nEditor currently owns access",
+				ResourceMutex.ExplainLocked(viewer.Owner));
+			Assert.Equal("Editor", ReadMutexFile(mRoot));
+			ResourceMutex.EndAccess(editor);
+		}
+
+		[Fact]
+		public void NewHolderReplacesALongerNameWhole()
+		{
+			ResourceMutex.EndAccess(ResourceMutex.RequestAccess("Administrator", mRoot));
+
+			ResourceAccessToken token = ResourceMutex.RequestAccess("Ed", mRoot);
+
+			Assert.Equal("Ed", ReadMutexFile(mRoot));
+			ResourceMutex.EndAccess(token);
+		}
+
+		[Fact]
 		public void ExplainLockedNamesTheOwnerOrAnotherApplication()
 		{
 			Assert.Contains("Editor currently owns access", ResourceMutex.ExplainLocked(new ResourceOwner("Editor")));

@@ -191,7 +191,7 @@ namespace PowerMeasurement.Utilities
 			// granted to other client.
 			ResourceAccessToken token = GetOwnerFromMutexFile (client,  directory);
 			// A token is returned whether or not access was granted, so callers must check
-			// Granted. Only failure to create the lock file throws.
+			// Granted. Only failure to create the lock file, or a denied open of it, throws.
 			return token;
 		}
 		/// <summary>
@@ -330,7 +330,9 @@ namespace PowerMeasurement.Utilities
 				// Truncated only after the open succeeded, so a refused request leaves the holder's name.
 				stream.SetLength(0);
 				
-			} catch {}
+				// A sharing violation (IOException) means another holder. A denied open, such as a
+				// read-only file, is not caught and reaches the caller.
+			} catch (IOException) {}
 
 
 

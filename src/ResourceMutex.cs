@@ -187,7 +187,7 @@ namespace PowerMeasurement.Utilities
 			ResourceOwner client = new ResourceOwner(clientName);
 
 			// Try to open(create) resource management file file.
-			// If file access is denied that means that resource has been
+			// If the file is held open (a sharing violation) that means that resource has been
 			// granted to other client.
 			ResourceAccessToken token = GetOwnerFromMutexFile (client,  directory);
 			// A token is returned whether or not access was granted, so callers must check

@@ -414,9 +414,6 @@ namespace PowerMeasurement.Utilities
 				// Read stored name first...-------------------
 				try
 				{
-					// This buffer is not used by the read below.
-					byte[] bytes = new byte[4096];
-
 					// Create a stream reader with an ascii encoding to read the name stored as readable text in mutex file.
 					StreamReader reader = new StreamReader(stream, Encoding.ASCII);
 

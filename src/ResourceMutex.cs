@@ -257,8 +257,7 @@ namespace PowerMeasurement.Utilities
 							// The lock only keeps threads of this process apart. If another
 							// process creates the file at the same moment, the exception is
 							// swallowed and the existence check below decides.
-							FileStream file  = null;
-							file = File.Create(filename);
+							FileStream file = File.Create(filename);
 							file.Close();
 						}
 					}
@@ -346,7 +345,7 @@ namespace PowerMeasurement.Utilities
 					// Granted ownership to the reuesting client.
 
 					// Store the name of the requesting client to the resource mutex file.
-					string name = requestingClient.Name.ToString();
+					string name = requestingClient.Name;
 					
 					// ASCII writes exactly one byte per character, so this fixed-size array holds
 					// the whole name. For example, "Editor" becomes 6 bytes. Characters outside
